@@ -135,7 +135,7 @@ namespace WebApplication2
 
 		private void cboPage_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-				
+			Response.Redirect(Request.CurrentExecutionFilePath+"?PageNum="+cboPage.SelectedValue);
 		}
 	}
 }

@@ -57,8 +57,8 @@ namespace WebApplication2
 	
 		private System.Data.IDbConnection GetConnection()
 		{
-			// Replace with your connection string.
-			return new SqlConnection( "Data Source=demo.example;Initial Catalog=MyTest;User Id=sa;Password=;" );
+			// The connection string is set in Web.config, appSettings key ConnectionString.
+			return new SqlConnection( System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"] );
 		}
 	
 		private void InsertData(FileEntity oFile)

@@ -140,7 +140,7 @@ namespace WebApplication2
 			strFileName[0]=tbxUpload1.PostedFile.FileName;
 			strFileName[1]=tbxUpload2.PostedFile.FileName;
 			//create dir;
-			string strCurrentDir=strCurrentHuman+DateTime.Now.ToShortDateString();
+			string strCurrentDir=strCurrentHuman+DateTime.Now.ToString("yyyy-MM-dd");
 			string strDir=Server.MapPath("/")+strCurrentDir;
 			if( !System.IO.Directory.Exists(strDir) )
 				System.IO.Directory.CreateDirectory(strDir);
@@ -206,7 +206,7 @@ namespace WebApplication2
 		{
 			// Always fetches the row with iID 1.
 			FileEntity oFile=GetData(1);
-			string strFileName=oFile.strFileName+"."+oFile.strFileExtName.Trim();
+			string strFileName=oFile.strFileName+oFile.strFileExtName.Trim();
 			Response.Clear();
 			Response.ContentType = "Application/octec-stream";
 			// The file name is URL-encoded with the system default encoding.

@@ -11,6 +11,7 @@ dotnet build src
 dotnet build stubs/SqlServer
 set -m
 pids=()
+trap exit INT TERM
 trap 'for pid in "${pids[@]}"; do kill -- -$pid 2>/dev/null || true; done' EXIT
 dotnet run --no-build --project stubs/SqlServer -- src/tFiles.sql & pids+=($!)
 fastcgi-mono-server4 /applications=/:$PWD/src/ /socket=tcp:127.0.0.1:9000 & pids+=($!)

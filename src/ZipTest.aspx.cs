@@ -206,9 +206,14 @@ namespace WebApplication2
 		{
 			// Always fetches the row with iID 1.
 			FileEntity oFile=GetData(1);
+			if(oFile==null)
+			{
+				Response.Write("No file");
+				return;
+			}
 			string strFileName=oFile.strFileName+oFile.strFileExtName.Trim();
 			Response.Clear();
-			Response.ContentType = "Application/octec-stream";
+			Response.ContentType = "application/octet-stream";
 			// The file name is URL-encoded with the system default encoding.
 			Response.AddHeader("Content-Disposition","attachment; filename= "+HttpUtility.UrlEncode(strFileName,System.Text.Encoding.Default));
 			Response.BinaryWrite(oFile.gFile);

@@ -45,6 +45,9 @@ public class SiteTests
 	[Fact]
 	public async Task UploadedFilesComeBackAsOneZip()
 	{
+		// Before any upload the table is empty and Download must not fail.
+		Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("ZipTest.aspx", await Form("btnDown"))).StatusCode);
+
 		byte[] text = "hello"u8.ToArray(), binary = new byte[300000];
 		new Random(1).NextBytes(binary);
 		var upload = await Form("btnUpload");

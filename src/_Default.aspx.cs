@@ -55,12 +55,12 @@ namespace WebApplication2
 			objPds.DataSource = dtbl.DefaultView;
 			objPds.PageSize = 10; 
 						
-			int iTotalPapgeCount=objPds.PageCount;
+			int iTotalPageCount=objPds.PageCount;
 
 			//第一次访问时，初始化下拉列表
 			if(!Page.IsPostBack)
 			{
-				for(int i=1;i<=iTotalPapgeCount;i++)
+				for(int i=1;i<=iTotalPageCount;i++)
 					cboPage.Items.Add(i.ToString());
 			}
 		

@@ -29,7 +29,7 @@ namespace WebApplication2
 		/// <summary>
 		/// Prefix for the folder and archive name built on upload.
 		/// </summary>
-		private string strCurrentHuman="demo";
+		private string strCurrentUser="demo";
 		private void Page_Load(object sender, System.EventArgs e)
 		{
 			// 在此处放置用户代码以初始化页面
@@ -140,7 +140,7 @@ namespace WebApplication2
 			strFileName[0]=tbxUpload1.PostedFile.FileName;
 			strFileName[1]=tbxUpload2.PostedFile.FileName;
 			//create dir;
-			string strCurrentDir=strCurrentHuman+DateTime.Now.ToString("yyyy-MM-dd");
+			string strCurrentDir=strCurrentUser+DateTime.Now.ToString("yyyy-MM-dd");
 			string strDir=Server.MapPath("/")+strCurrentDir;
 			if( !System.IO.Directory.Exists(strDir) )
 				System.IO.Directory.CreateDirectory(strDir);

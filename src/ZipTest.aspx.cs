@@ -161,7 +161,7 @@ namespace WebApplication2
 					byte[] abyteContent;
 					abyteContent=new byte[fs.Length];
 					// One Read call fills a buffer sized to the whole upload.
-					fs.Read(abyteContent,0,(int)abyteContent.Length);
+					fs.Read(abyteContent,0,abyteContent.Length);
 					//make srcName
 					string strSrcFileName=System.IO.Path.GetFileName(strFileName[i]);
 					strFileSrcName[i] = strDir+"/"+strSrcFileName;
